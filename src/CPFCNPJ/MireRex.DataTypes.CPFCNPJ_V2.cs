@@ -3,7 +3,7 @@ using System.Text;
 using System.IO;
 using Microsoft.SqlServer.Server;
 using System.Data.SqlTypes;
-using MireRex.DataTypes.CPFCNPJ;
+using MireRex.DataTypes;
 
 #region CPF
 
@@ -1198,7 +1198,7 @@ public struct CNPJ : INullable, IBinarySerialize
 
 #region Functionalities
 
-namespace MireRex.DataTypes.CPFCNPJ
+namespace MireRex.DataTypes
 {
     class Functionalities
     {
