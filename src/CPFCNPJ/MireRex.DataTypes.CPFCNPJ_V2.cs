@@ -1377,8 +1377,8 @@ namespace MireRex.DataTypes
 
         /// <summary>
         /// Returns both CPF check digits as one number, first times 10 plus second. The loops cover
-        /// index 0 to 9, which includes the first stored check digit, with weight 1 in the first
-        /// pass and weight 2 in the second.
+        /// the nine base digits, index 0 to 8, weighted 10 down to 2 in the first pass and 11 down
+        /// to 3 in the second.
         /// </summary>
         internal byte GetVerificationDigitCPF(String CPF)
         {
@@ -1400,7 +1400,7 @@ namespace MireRex.DataTypes
                 }
 
                 // Primeira Referência
-                while (pos < 10)
+                while (pos < 9)
                 {
                     sum += Convert.ToInt32(CPF.Substring(pos, 1)) * (multiplier - pos);
                     pos += 1;
@@ -1421,14 +1421,13 @@ namespace MireRex.DataTypes
                 sum = 0;
                 pos = 0;
 
-                while (pos < 10)
+                while (pos < 9)
                 {
                     sum += Convert.ToInt32(CPF.Substring(pos, 1)) * (multiplier - pos);
                     pos += 1;
                 }
 
-                // Weight 2 is added for the computed first digit. Together with the weight on the
-                // stored digit, this differs from weighting only the 9 base digits.
+                // Weight 2 is added for the computed first digit.
                 sum += digit * 2;
                 digit = Convert.ToByte(digit * 10);
                 sum %= 11;
