@@ -166,10 +166,10 @@ namespace MireRex.DataTypes
                 {
                     if (!this.IsNull)
                     {
-                        // Sums the two bytes without the CPF bit, which is already clear for a
-                        // CNPJ. Branch 0001 gives 0 + 1 = 1, so any sum above 1 counts as a branch
-                        // office.
-                        if ((Convert.ToInt32(_branch[0]) + Convert.ToInt32(_branch[1])) > 1)
+                        // Reads the two bytes as one number, high byte times 256 plus low byte;
+                        // the CPF bit is already clear for a CNPJ. Branch 0001 gives 1, so any
+                        // number above 1 counts as a branch office.
+                        if ((Convert.ToInt32(_branch[0]) * 256 + Convert.ToInt32(_branch[1])) > 1)
                         {
                             ReturnValue = true;
                         }
@@ -191,8 +191,8 @@ namespace MireRex.DataTypes
                 {
                     if (!this.IsNull)
                     {
-                        // Branch 0001 stores bytes 0 and 1, whose sum is exactly 1.
-                        if ((Convert.ToInt32(_branch[0]) + Convert.ToInt32(_branch[1])) == 1)
+                        // Branch 0001 stores bytes 0 and 1, which read as exactly 1.
+                        if ((Convert.ToInt32(_branch[0]) * 256 + Convert.ToInt32(_branch[1])) == 1)
                         {
                             ReturnValue = true;
                         }
