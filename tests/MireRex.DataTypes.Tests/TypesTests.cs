@@ -121,8 +121,8 @@ namespace MireRex.DataTypes.Tests
         [Fact]
         public void Registrado_TellsTheRegionOfACpf()
         {
-            Assert.Equal("ES ou (or) RJ", CPF.Parse("111.444.777-35").Registrado);
-            Assert.Equal("ES ou (or) RJ", CPFCNPJ.Parse("111.444.777-35").Registrado);
+            Assert.Equal("PR ou (or) SC", CPF.Parse("123.456.789-09").Registrado);
+            Assert.Equal("PR ou (or) SC", CPFCNPJ.Parse("123.456.789-09").Registrado);
             Assert.Null(CPFCNPJ.Parse("11.222.333/0001-81").Registrado);
         }
 
