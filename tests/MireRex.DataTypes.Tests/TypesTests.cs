@@ -179,27 +179,23 @@ namespace MireRex.DataTypes.Tests
             Assert.True(smaller.CompareTo(Write(CPF.Parse("529.982.247-25")), Comparer<byte>.Default) < 0);
         }
 
+        // A null value is null, prints as "" and stays null through Write and Read.
+        private static void AssertStaysNull<T>(T value) where T : INullable, IBinarySerialize, new()
+        {
+            Assert.True(value.IsNull);
+            Assert.Equal("", value.ToString());
+            Assert.True(Read<T>(Write(value)).IsNull);
+        }
+
         [Fact]
         public void SqlNull_StaysNull()
         {
-            foreach (CPF cpf in new[] { CPF.Parse(SqlString.Null), CPF.Null })
-            {
-                Assert.True(cpf.IsNull);
-                Assert.Equal("", cpf.ToString());
-                Assert.True(Read<CPF>(Write(cpf)).IsNull);
-            }
-            foreach (CNPJ cnpj in new[] { CNPJ.Parse(SqlString.Null), CNPJ.Null })
-            {
-                Assert.True(cnpj.IsNull);
-                Assert.Equal("", cnpj.ToString());
-                Assert.True(Read<CNPJ>(Write(cnpj)).IsNull);
-            }
-            foreach (CPFCNPJ value in new[] { CPFCNPJ.Parse(SqlString.Null), CPFCNPJ.Null })
-            {
-                Assert.True(value.IsNull);
-                Assert.Equal("", value.ToString());
-                Assert.True(Read<CPFCNPJ>(Write(value)).IsNull);
-            }
+            AssertStaysNull(CPF.Parse(SqlString.Null));
+            AssertStaysNull(CPF.Null);
+            AssertStaysNull(CNPJ.Parse(SqlString.Null));
+            AssertStaysNull(CNPJ.Null);
+            AssertStaysNull(CPFCNPJ.Parse(SqlString.Null));
+            AssertStaysNull(CPFCNPJ.Null);
         }
     }
 }
