@@ -434,12 +434,13 @@ namespace MireRex.DataTypes
                             // compared.
                             SequencialCNPJ = SequencialCNPJ.ToString().Replace(".", "").Replace("/", "").Replace("-", "").Replace(" ", "");
 
-                            if (SequencialCNPJ.ToString().Length == 14)
+                            if (SequencialCNPJ.ToString().Length > 11)
                             {
-                                // A 14-digit CNPJ gets the same leading zero that Parse adds. This
-                                // keeps the digit positions the same: 12345678000190 becomes
-                                // 012345678000190, whose first nine digits are 012345678.
-                                SequencialCNPJ = ("0" + SequencialCNPJ.ToString());
+                                // A full CNPJ gets the same leading zeros that Parse adds, up to
+                                // 15 digits. This keeps the digit positions the same:
+                                // 12345678000190 becomes 012345678000190, whose first nine digits
+                                // are 012345678.
+                                SequencialCNPJ = SequencialCNPJ.ToString().PadLeft(15, '0');
                             }
 
                             if (SequencialCNPJ.ToString().Length > 9)

@@ -792,11 +792,11 @@ public struct CNPJ : INullable, IBinarySerialize
                 // Remover caracteres indesejados
                 SequencialCNPJ = SequencialCNPJ.ToString().Replace(".", "").Replace("/", "").Replace("-", "").Replace(" ", "");
                 
-                // A 14-digit full number gets a leading zero so that its first 9 characters are
-                // the base used by Parse, which pads to 15. For example, "11222333000181" becomes
-                // base "011222333".
-                if (SequencialCNPJ.ToString().Length == 14){
-                    SequencialCNPJ = "0" + SequencialCNPJ.ToString();
+                // A full number of 12 to 14 digits is left-padded to 15 as Parse does, so that its
+                // first 9 characters are the base. For example, "11222333000181" becomes base
+                // "011222333".
+                if (SequencialCNPJ.ToString().Length > 11){
+                    SequencialCNPJ = SequencialCNPJ.ToString().PadLeft(15, '0');
                 }
 
                 // Input longer than 9 is cut to its first 9 digits. Shorter input is left-padded

@@ -116,6 +116,9 @@ namespace MireRex.DataTypes.Tests
             Assert.True(cpfCnpj.IsBranchOf("11.222.333/0001-81"));
             Assert.False(cpfCnpj.IsBranchOf("11.222.334"));
             Assert.False(CPFCNPJ.Parse("111.444.777-35").IsBranchOf("111444777"));
+            // A full CNPJ that lost its leading zeros, as a number column gives it.
+            Assert.True(CNPJ.Parse("01.222.333/0002-09").IsBranchOf("1222333000128"));
+            Assert.True(CPFCNPJ.Parse("01.222.333/0002-09").IsBranchOf("1222333000128"));
         }
 
         [Fact]
