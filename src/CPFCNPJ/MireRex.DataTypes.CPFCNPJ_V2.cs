@@ -41,7 +41,7 @@ public struct CPF : INullable, IBinarySerialize
     {
         get
         {
-            bool isValid = true;
+            bool isNull = true;
             byte sequentialConnect = this._sequential[0];
 
             if (!(sequentialConnect < 128)) // Bit mais significativo em 1
@@ -51,10 +51,10 @@ public struct CPF : INullable, IBinarySerialize
 
             if (!(sequentialConnect >= 64)) // Segundo bit em 0
             {
-                isValid = false; // Não foi definido "NUll" para esta variável
+                isNull = false; // Não foi definido "NUll" para esta variável
             }
 
-            return isValid;
+            return isNull;
         }
         // Only the 64 bit is changed. The 128 bit is taken off and then put back afterwards, so
         // the valid flag survives changing the null flag.
@@ -632,7 +632,7 @@ public struct CNPJ : INullable, IBinarySerialize
     {
         get
         {
-            bool isValid = true;
+            bool isNull = true;
             byte sequentialConnect = this._sequential[0];
 
             if (!(sequentialConnect < 128)) // Bit mais significativo em 1
@@ -642,10 +642,10 @@ public struct CNPJ : INullable, IBinarySerialize
 
             if (!(sequentialConnect >= 64)) // Segundo bit em 0
             {
-                isValid = false; // Não foi definido "NUll" para esta variável
+                isNull = false; // Não foi definido "NUll" para esta variável
             }
 
-            return isValid;
+            return isNull;
         }
         internal set
         {
