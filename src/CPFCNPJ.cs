@@ -417,7 +417,7 @@ namespace MireRex.DataTypes
             bool ReturnValue = false;
             Functionalities F = null;
             byte[] _Sequential = null;
-            byte[] _Branch = null;
+            byte[] _Comparing = null;
 
             try
             {
@@ -428,7 +428,7 @@ namespace MireRex.DataTypes
                         if (!SequencialCNPJ.IsNull)
                         {
                             _Sequential = new byte[4];
-                            _Branch = new byte[4];
+                            _Comparing = new byte[4];
 
                             // The input is reduced to bare digits so that only the first nine are
                             // compared.
@@ -474,19 +474,19 @@ namespace MireRex.DataTypes
 
                             F = new Functionalities();
 
-                            F.GetBytes(ref _Branch, Convert.ToString(Convert.ToInt32(SequencialCNPJ.ToString().Substring(0, 9)), 2).PadLeft(32, '0'));
+                            F.GetBytes(ref _Comparing, Convert.ToString(Convert.ToInt32(SequencialCNPJ.ToString().Substring(0, 9)), 2).PadLeft(32, '0'));
 
                             F.Dispose();
 
                             // Both arrays are four bytes built the same way, so equal Base64 text
                             // means equal bytes.
-                            if (Convert.ToBase64String(_Sequential) == Convert.ToBase64String(_Branch))
+                            if (Convert.ToBase64String(_Sequential) == Convert.ToBase64String(_Comparing))
                             {
                                 ReturnValue = true;
                             }
 
                             GC.ReRegisterForFinalize(_Sequential);
-                            GC.ReRegisterForFinalize(_Branch);
+                            GC.ReRegisterForFinalize(_Comparing);
                         }
                     }
                 }
