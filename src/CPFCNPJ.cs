@@ -799,70 +799,70 @@ namespace MireRex.DataTypes
                 if (!this.IsNull)
                 {
                     F = new Functionalities();
-                    _Reply = new StringBuilder();
+                    _NotFormatted = new StringBuilder();
 
                     // The parts go in the order sequential, branch, check digits: 9 + 2 = 11
                     // digits for a CPF and 9 + 4 + 2 = 15 for a CNPJ. The substring offsets below
                     // depend on these lengths.
-                    _Reply.Append(GetStringSequencial(F));
+                    _NotFormatted.Append(GetStringSequencial(F));
 
                     if (this.IsCNPJ)
                     {
-                        _Reply.Append(GetStringBranch(F));
+                        _NotFormatted.Append(GetStringBranch(F));
                     }
 
-                    _Reply.Append(GetStringDigits(F));
+                    _NotFormatted.Append(GetStringDigits(F));
 
                     F.Dispose();
 
                     if (!Formatted)
                     {
-                        _NotFormatted = _Reply;
+                        _Reply = _NotFormatted;
                     }
                     else
                     {
-                        _NotFormatted = new StringBuilder();
+                        _Reply = new StringBuilder();
 
                         if (this.IsCNPJ)
                         {
                             // A CNPJ is cut into 3.3.3/4-2 over the 15 padded digits, giving
                             // 012.345.678/0001-90.
-                            _NotFormatted.Append(_Reply.ToString().Substring(0, 3));
-                            _NotFormatted.Append(".");
-                            _NotFormatted.Append(_Reply.ToString().Substring(3, 3));
-                            _NotFormatted.Append(".");
-                            _NotFormatted.Append(_Reply.ToString().Substring(6, 3));
-                            _NotFormatted.Append("/");
-                            _NotFormatted.Append(_Reply.ToString().Substring(9, 4));
-                            _NotFormatted.Append("-");
-                            _NotFormatted.Append(_Reply.ToString().Substring(13, 2));
+                            _Reply.Append(_NotFormatted.ToString().Substring(0, 3));
+                            _Reply.Append(".");
+                            _Reply.Append(_NotFormatted.ToString().Substring(3, 3));
+                            _Reply.Append(".");
+                            _Reply.Append(_NotFormatted.ToString().Substring(6, 3));
+                            _Reply.Append("/");
+                            _Reply.Append(_NotFormatted.ToString().Substring(9, 4));
+                            _Reply.Append("-");
+                            _Reply.Append(_NotFormatted.ToString().Substring(13, 2));
                         }
                         else
                         {
                             // A CPF is cut into 3.3.3-2, giving 123.456.789-09.
-                            _NotFormatted.Append(_Reply.ToString().Substring(0, 3));
-                            _NotFormatted.Append(".");
-                            _NotFormatted.Append(_Reply.ToString().Substring(3, 3));
-                            _NotFormatted.Append(".");
-                            _NotFormatted.Append(_Reply.ToString().Substring(6, 3));
-                            _NotFormatted.Append("-");
-                            _NotFormatted.Append(_Reply.ToString().Substring(9, 2));
+                            _Reply.Append(_NotFormatted.ToString().Substring(0, 3));
+                            _Reply.Append(".");
+                            _Reply.Append(_NotFormatted.ToString().Substring(3, 3));
+                            _Reply.Append(".");
+                            _Reply.Append(_NotFormatted.ToString().Substring(6, 3));
+                            _Reply.Append("-");
+                            _Reply.Append(_NotFormatted.ToString().Substring(9, 2));
                         }
                     }
                 }
                 else
                 {
                     // A null instance gives an empty string in both formats.
-                    _NotFormatted = new StringBuilder();
+                    _Reply = new StringBuilder();
                 }
             }
             catch (Exception ex)
             {
-                _NotFormatted = new StringBuilder();
+                _Reply = new StringBuilder();
                 throw ex;
             }
 
-            return _NotFormatted.ToString();
+            return _Reply.ToString();
         }
 
         /// <summary>
