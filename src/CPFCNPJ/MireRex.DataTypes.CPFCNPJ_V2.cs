@@ -416,40 +416,40 @@ public struct CPF : INullable, IBinarySerialize
             if (!this.IsNull)
             {
                 fFucData = new Functionalities();
-                strRetorno = new StringBuilder();
-                strRetorno.Append(this.GetStringSequencial(fFucData));
-                strRetorno.Append(this.GetStringDigits(fFucData));
+                str = new StringBuilder();
+                str.Append(this.GetStringSequencial(fFucData));
+                str.Append(this.GetStringDigits(fFucData));
                 fFucData.Dispose();
 
                 // The plain form is 11 digits. The formatted form is "000.000.001-23".
                 if (!Formatted)
                 {
-                    str = strRetorno;
+                    strRetorno = str;
                 }
                 else
                 {
-                    str = new StringBuilder();
-                    str.Append(strRetorno.ToString().Substring(0, 3));
-                    str.Append(".");
-                    str.Append(strRetorno.ToString().Substring(3, 3));
-                    str.Append(".");
-                    str.Append(strRetorno.ToString().Substring(6, 3));
-                    str.Append("-");
-                    str.Append(strRetorno.ToString().Substring(9, 2));
+                    strRetorno = new StringBuilder();
+                    strRetorno.Append(str.ToString().Substring(0, 3));
+                    strRetorno.Append(".");
+                    strRetorno.Append(str.ToString().Substring(3, 3));
+                    strRetorno.Append(".");
+                    strRetorno.Append(str.ToString().Substring(6, 3));
+                    strRetorno.Append("-");
+                    strRetorno.Append(str.ToString().Substring(9, 2));
                 }
             }
             else
             {
-                str = new StringBuilder();
+                strRetorno = new StringBuilder();
             }
         }
         catch (Exception ex)
         {
-            str = new StringBuilder();
+            strRetorno = new StringBuilder();
             throw ex;
         }
 
-        return str.ToString();
+        return strRetorno.ToString();
     }
 
     private String GetStringDigits(Functionalities fFunc = null)
@@ -1023,44 +1023,44 @@ public struct CNPJ : INullable, IBinarySerialize
             {
                 fFucData = new Functionalities();
 
-                strRetorno = new StringBuilder();
-                strRetorno.Append(this.GetStringSequencial(fFucData));
-                strRetorno.Append(this.GetStringBranch(fFucData));
-                strRetorno.Append(this.GetStringDigits(fFucData));
+                str = new StringBuilder();
+                str.Append(this.GetStringSequencial(fFucData));
+                str.Append(this.GetStringBranch(fFucData));
+                str.Append(this.GetStringDigits(fFucData));
                 fFucData.Dispose();
 
                 // The plain form is 15 digits. The formatted form is "011.222.333/0001-81".
                 if (!Formatted)
                 {
-                    str = strRetorno;
+                    strRetorno = str;
                 }
                 else
                 {
-                    str = new StringBuilder();
-                    str.Append(strRetorno.ToString().Substring(0, 3));
-                    str.Append(".");
-                    str.Append(strRetorno.ToString().Substring(3, 3));
-                    str.Append(".");
-                    str.Append(strRetorno.ToString().Substring(6, 3));
-                    str.Append("/");
-                    str.Append(strRetorno.ToString().Substring(9, 4));
-                    str.Append("-");
-                    str.Append(strRetorno.ToString().Substring(13, 2));
+                    strRetorno = new StringBuilder();
+                    strRetorno.Append(str.ToString().Substring(0, 3));
+                    strRetorno.Append(".");
+                    strRetorno.Append(str.ToString().Substring(3, 3));
+                    strRetorno.Append(".");
+                    strRetorno.Append(str.ToString().Substring(6, 3));
+                    strRetorno.Append("/");
+                    strRetorno.Append(str.ToString().Substring(9, 4));
+                    strRetorno.Append("-");
+                    strRetorno.Append(str.ToString().Substring(13, 2));
                 }
 
             }
             else
             {
-                str = new StringBuilder();
+                strRetorno = new StringBuilder();
             }
         }
         catch (Exception ex)
         {
-            str = new StringBuilder();
+            strRetorno = new StringBuilder();
             throw ex;
         }
 
-        return str.ToString();
+        return strRetorno.ToString();
     }
 
     private String GetStringBranch(Functionalities fFunc = null)
